@@ -5,7 +5,6 @@ using UltronSurvivor.Model;
 using UltronSurvivor.States;
 using UnityEngine;
 using RoR2;
-using RoR2.ContentManagement;
 
 namespace UltronSurvivor
 {

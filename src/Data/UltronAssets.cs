@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using R2API.ContentManagement;
 using RoR2;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
@@ -353,9 +352,9 @@ namespace UltronSurvivor.Data
 
         /// <summary>Laser material cloned from a stock RoR2 laser material, with a solid
         /// emissive fallback when none can be loaded.</summary>
-        public static Material GetRoR2LaserMaterial(bool outerCorona = false)
+        public static Material GetRoR2LaserMaterial(bool highlight = false)
         {
-            string cacheKey = outerCorona ? "__ror2_laser_outer" : "__ror2_laser_core";
+            string cacheKey = highlight ? "__ror2_laser_outer" : "__ror2_laser_core";
             if (_materials.TryGetValue(cacheKey, out var cached) && cached) return cached;
 
             Material source = null;
@@ -364,7 +363,7 @@ namespace UltronSurvivor.Data
                 // Each variant tries its own stock material first, then the Captain laser as a
                 // shared second choice.
                 source = Addressables.LoadAssetAsync<Material>(
-                    outerCorona ? "RoR2/DLC1/VoidSurvivor/matVoidSurvivorBeamCorrupted.mat"
+                    highlight ? "RoR2/DLC1/VoidSurvivor/matVoidSurvivorBeamCorrupted.mat"
                     : "RoR2/Base/LaserTurbine/matLaserTurbineTracerLaser.mat")
                     .WaitForCompletion();
             }

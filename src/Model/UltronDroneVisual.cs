@@ -1,7 +1,6 @@
 using System.IO.Compression;
 using R2API;
 using RoR2;
-using RoR2.WwiseUtils;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.Networking;
