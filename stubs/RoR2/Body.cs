@@ -64,6 +64,8 @@ namespace RoR2
         }
         public bool outOfCombat => Time.time - _lastCombatTime >= 5f;
         public bool hasEffectiveAuthority => true;
+        /// <summary>Stand-in only: the buffs the body holds, for a look.</summary>
+        public BuffDef[] activeBuffs => _buffs.ConvertAll(b => b.Key).ToArray();
 
         void Awake()
         {

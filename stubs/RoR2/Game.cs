@@ -63,6 +63,11 @@ namespace RoR2
         {
             return (SurvivorIndex)Array.FindIndex(Survivors, s => s.cachedName == survivorName);
         }
+
+        public static SurvivorDef GetSurvivorDef(SurvivorIndex index)
+        {
+            return index >= 0 && (int)index < Survivors.Length ? Survivors[(int)index] : null;
+        }
     }
 
     public static class BodyCatalog
@@ -128,7 +133,7 @@ namespace RoR2
             Transform aimOrigin = Child(root.transform, "AimOrigin", new Vector3(0f, 1.4f, 0f));
 
             CharacterBody body = root.AddComponent<CharacterBody>();
-            body.baseMaxHealth = 110f;
+            body.baseMaxHealth = 600f;
             body.baseDamage = 12f;
             body.baseAttackSpeed = 1f;
             body.baseCrit = 1f;
