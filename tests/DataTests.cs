@@ -123,6 +123,27 @@ namespace UltronSurvivor.Tests
         }
 
         [Fact]
+        public void ShippedAssets_LoadWithEachMeshsSubmeshCountAndEveryPlayedClip()
+        {
+            string root = Path.Combine(AppContext.BaseDirectory, "assets");
+            foreach (UltronSkin skin in UltronSkinTable.All)
+            {
+                UltronModelPack pack = UltronModelPack.Load(Path.Combine(root, "models", "ultron_" + skin.MeshId + ".gmdl.gz"));
+                Assert.Equal(skin.Diffuse.Length, pack.Submeshes.Count);
+            }
+            Assert.Single(UltronModelPack.Load(Path.Combine(root, "models", "ultron_drone.gmdl.gz")).Submeshes);
+            UltronClipSet clips = UltronClipSet.Load(Path.Combine(root, "anims", "ultron.ganm.gz"));
+            foreach (string name in new[]
+            {
+                "Idle_C", "Dead_F", "Jump_Start_C", "Jump_Falling_C", "Jump_Land_C", "HoverIdle", "Fly_F_C", "Fly_FR_C",
+                "Fly_FL_C", "Fly_B_C", "Fly_BR_C", "Fly_BL_C", "Fly_R_C", "Fly_L_C", "Lobby_Stand_Choice", "Lobby_Stand_Idle",
+                "102831_Attack02_Loop", "102831_Attack02_End", "102841_Attack", "102861_Flying_Start", "102861_Flying_F_Loop",
+                "102881_Attack_Start", "102881_Attack_Loop", "102881_Attack_End"
+            })
+                Assert.True(clips.Clips.ContainsKey(name), name);
+        }
+
+        [Fact]
         public void AimDrone_PointsForwardAlongTheAimInEveryCase()
         {
             void Check(Vector3 aim, float bank, Vector3 expected)
