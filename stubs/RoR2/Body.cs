@@ -189,7 +189,12 @@ namespace RoR2
         public KinematicCharacterController.KinematicCharacterMotor Motor { get; } = new KinematicCharacterController.KinematicCharacterMotor();
         public bool isGrounded { get; private set; }
 
-        /// <summary>Moves the body by its velocity, with gravity while airborne; lands its feet on the ground plane y = 0.</summary>
+        void Start()
+        {
+            Ground();
+        }
+
+        /// <summary>Moves the body by its velocity, with gravity while airborne.</summary>
         void FixedUpdate()
         {
             float dt = Time.fixedDeltaTime;
@@ -197,6 +202,12 @@ namespace RoR2
             if (Motor._ungroundTimer > 0f) isGrounded = false;
             if (!isGrounded) velocity.y -= 30f * dt;
             transform.position += velocity * dt;
+            Ground();
+        }
+
+        /// <summary>Lands the body's feet on the ground plane y = 0.</summary>
+        void Ground()
+        {
             float foot = GetComponent<CharacterBody>().footPosition.y;
             isGrounded = foot <= 0f && velocity.y <= 0f && Motor._ungroundTimer <= 0f;
             if (!isGrounded) return;

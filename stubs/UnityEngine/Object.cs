@@ -112,6 +112,12 @@ namespace UnityEngine
         public bool activeInHierarchy => _activeSelf && (!transform.parent || transform.parent.gameObject.activeInHierarchy);
         public Scene scene => transform.root.gameObject._scene;
 
+        /// <summary>A live, active object by name.</summary>
+        public static GameObject Find(string name)
+        {
+            return Engine.Objects.Find(go => go && go.activeInHierarchy && go.name == name);
+        }
+
         public void SetActive(bool value)
         {
             if (_activeSelf == value) return;
@@ -332,13 +338,12 @@ namespace UnityEngine
         {
             foreach (Component c in Live())
             {
-                if (!c._started)
-                {
-                    c._started = true;
-                    Send(c, "Start");
-                }
-                if (c && c.gameObject.activeInHierarchy) Send(c, message);
+                if (c._started || !c) continue;
+                c._started = true;
+                Send(c, "Start");
             }
+            foreach (Component c in Live())
+                if (c._started && c.gameObject.activeInHierarchy) Send(c, message);
         }
 
         internal static void RunDestroys()
