@@ -23,8 +23,6 @@ namespace UnityEngine
 
     public sealed class Texture2D : Texture
     {
-        Color32[] _pixels;
-
         public Texture2D(int width, int height, TextureFormat format, bool mipChain)
         {
             Resize(width, height);
@@ -43,7 +41,6 @@ namespace UnityEngine
 
         public void SetPixels32(Color32[] colors)
         {
-            _pixels = colors;
         }
 
         public void Apply()
@@ -150,7 +147,6 @@ namespace UnityEngine
         public int subMeshCount { get; set; }
         public IndexFormat indexFormat { get; set; }
         public int[] triangles { get; private set; }
-        public Bounds bounds { get; private set; }
 
         public void SetTriangles(int[] indices, int submesh, bool calculateBounds)
         {
@@ -159,14 +155,6 @@ namespace UnityEngine
 
         public void RecalculateBounds()
         {
-            if (vertices == null || vertices.Length == 0) return;
-            Vector3 min = vertices[0], max = vertices[0];
-            foreach (Vector3 v in vertices)
-            {
-                min = new Vector3(Mathf.Min(min.x, v.x), Mathf.Min(min.y, v.y), Mathf.Min(min.z, v.z));
-                max = new Vector3(Mathf.Max(max.x, v.x), Mathf.Max(max.y, v.y), Mathf.Max(max.z, v.z));
-            }
-            bounds = new Bounds((min + max) / 2f, max - min);
         }
     }
 
@@ -207,11 +195,6 @@ namespace UnityEngine
         public void SetPosition(int index, Vector3 position)
         {
             _positions[index] = position;
-        }
-
-        public Vector3 GetPosition(int index)
-        {
-            return _positions[index];
         }
     }
 

@@ -4,11 +4,6 @@
 #include <stdlib.h>
 
 #define EXPORT __attribute__((visibility("default")))
-
-#define MMSYSERR_NOERROR 0
-#define MMSYSERR_INVALHANDLE 5
-#define MMSYSERR_NOMEM 7
-#define MMSYSERR_INVALPARAM 11
 #define WHDR_DONE 0x1
 #define WHDR_PREPARED 0x2
 
@@ -24,7 +19,6 @@ typedef struct WAVEHDR
     struct WAVEHDR *lpNext;
     intptr_t reserved;
 } WAVEHDR;
-_Static_assert(sizeof(WAVEHDR) == 48, "WAVEHDR must match the mod's struct");
 
 /* One open device: it remembers the last header written on it. */
 typedef struct
@@ -32,67 +26,29 @@ typedef struct
     WAVEHDR *last;
 } Device;
 
-EXPORT int waveOutOpen(void **phwo, int uDeviceID, const void *pwfx,
-                       intptr_t dwCallback, intptr_t dwInstance, uint32_t fdwOpen)
+EXPORT int waveOutOpen(void **phwo, int uDeviceID, const void *pwfx, intptr_t dwCallback, intptr_t dwInstance, uint32_t fdwOpen)
 {
-    (void)uDeviceID; (void)pwfx; (void)dwCallback; (void)dwInstance; (void)fdwOpen;
-    if (phwo == NULL)
-    {
-        return MMSYSERR_INVALPARAM;
-    }
-    Device *device = calloc(1, sizeof(Device));
-    if (device == NULL)
-    {
-        return MMSYSERR_NOMEM;
-    }
-    *phwo = device;
-    return MMSYSERR_NOERROR;
+    *phwo = calloc(1, sizeof(Device));
+    return 0;
 }
 
 EXPORT int waveOutPrepareHeader(void *hwo, WAVEHDR *pwh, int cbwh)
 {
-    (void)cbwh;
-    if (hwo == NULL)
-    {
-        return MMSYSERR_INVALHANDLE;
-    }
-    if (pwh == NULL)
-    {
-        return MMSYSERR_INVALPARAM;
-    }
     pwh->dwFlags |= WHDR_PREPARED;
-    return MMSYSERR_NOERROR;
+    return 0;
 }
 
 EXPORT int waveOutUnprepareHeader(void *hwo, WAVEHDR *pwh, int cbwh)
 {
-    (void)cbwh;
-    if (hwo == NULL)
-    {
-        return MMSYSERR_INVALHANDLE;
-    }
-    if (pwh == NULL)
-    {
-        return MMSYSERR_INVALPARAM;
-    }
     pwh->dwFlags &= ~(uint32_t)WHDR_PREPARED;
-    return MMSYSERR_NOERROR;
+    return 0;
 }
 
-/* "Plays" the buffer: appends its bytes to $WINMM_STANDIN_OUT when that is set. */
+/* Plays the buffer: appends its bytes to the file named by WINMM_STANDIN_OUT when that is set. */
 EXPORT int waveOutWrite(void *hwo, WAVEHDR *pwh, int cbwh)
 {
-    (void)cbwh;
-    if (hwo == NULL)
-    {
-        return MMSYSERR_INVALHANDLE;
-    }
-    if (pwh == NULL)
-    {
-        return MMSYSERR_INVALPARAM;
-    }
     const char *path = getenv("WINMM_STANDIN_OUT");
-    if (path != NULL && path[0] != '\0' && pwh->lpData != NULL)
+    if (path != NULL && path[0] != '\0')
     {
         FILE *out = fopen(path, "ab");
         if (out != NULL)
@@ -103,19 +59,15 @@ EXPORT int waveOutWrite(void *hwo, WAVEHDR *pwh, int cbwh)
     }
     ((Device *)hwo)->last = pwh;
     pwh->dwFlags |= WHDR_DONE;
-    return MMSYSERR_NOERROR;
+    return 0;
 }
 
 EXPORT int waveOutReset(void *hwo)
 {
-    if (hwo == NULL)
-    {
-        return MMSYSERR_INVALHANDLE;
-    }
     Device *device = hwo;
     if (device->last != NULL)
     {
         device->last->dwFlags |= WHDR_DONE;
     }
-    return MMSYSERR_NOERROR;
+    return 0;
 }
