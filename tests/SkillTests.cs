@@ -152,6 +152,7 @@ namespace UltronSurvivor.Tests
             List<float> hits = Hits(body, enemy, 3.3f);
             Assert.Equal(9, hits.Count);
             Assert.All(hits, h => Assert.Equal(13f * 2.4f, h, 3));
+            Assert.Equal(600f - 10 * 13f * 2.4f, enemy.GetComponent<HealthComponent>().health, 2);
             Assert.Equal(DamageType.IgniteOnHit, enemy.GetComponent<HealthComponent>().lastDamage.damageType.damageType);
             Assert.Equal(160f * 0.35f + 10 * 160f * 0.04f, health.barrier, 3);
             Assert.IsType<Idle>(WeaponState(body));
