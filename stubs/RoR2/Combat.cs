@@ -112,7 +112,7 @@ namespace RoR2
         {
             var list = new System.Collections.Generic.List<CapsuleCollider>();
             foreach (Component c in Engine.Live())
-                if (c is CapsuleCollider capsule && c.GetComponent<HurtBox>() && c.GetComponent<HurtBox>().healthComponent && c.GetComponent<HurtBox>().healthComponent.gameObject == root)
+                if (c is CapsuleCollider capsule && c.GetComponent<HurtBox>() is HurtBox box && box && box.healthComponent && box.healthComponent.gameObject == root)
                     list.Add(capsule);
             return list;
         }

@@ -300,7 +300,7 @@ namespace UnityEngine
         {
             foreach (Component c in Tree(go))
             {
-                if (!c || !c.gameObject.activeInHierarchy == nowActive) continue;
+                if (!c || c.gameObject.activeInHierarchy != nowActive) continue;
                 if (nowActive) Wake(c);
                 else if (c._awake) Send(c, "OnDisable");
             }
