@@ -172,26 +172,28 @@ namespace UltronSurvivor.Tests
         }
 
         [Fact]
-        public void Locomotion_PicksClipsFromTheMotor()
+        public void Locomotion_PicksClipsFromTheInputThroughTheMotor()
         {
             GameObject body = _host.SpawnUltron();
             CharacterMotor motor = body.GetComponent<CharacterMotor>();
+            InputBankTest input = body.GetComponent<InputBankTest>();
             UltronAnimDriver driver = Host.ModelCtrl(body).Driver;
             Host.Run(0.2f);
             Assert.Equal("Idle_C", driver.CurrentClipName);
-            foreach (var (velocity, clip) in new[] { (new Vector3(0f, 0f, 5f), "Fly_F_C"), (new Vector3(5f, 0f, 0f), "Fly_R_C"), (new Vector3(-4f, 0f, -4f), "Fly_BL_C") })
+            foreach (var (aim, move, clip) in new[] { (Vector3.forward, Vector3.forward, "Fly_F_C"), (Vector3.forward, Vector3.right, "Fly_R_C"), (Vector3.right, Vector3.right, "Fly_F_C"), (Vector3.right, new Vector3(-0.7f, 0f, 0.7f), "Fly_BL_C") })
             {
-                motor.velocity = velocity;
-                Host.Run(0.05f);
+                input.aimDirection = aim;
+                input.moveVector = move;
+                Host.Run(0.2f);
                 Assert.Equal(clip, driver.CurrentClipName);
             }
-            motor.velocity = new Vector3(0f, 10f, 0f);
+            input.moveVector = Vector3.zero;
+            input.jump.down = true;
             Host.Run(0.05f);
             Assert.Equal("Jump_Start_C", driver.CurrentClipName);
-            body.GetComponent<InputBankTest>().jump.down = true;
             Host.Run(0.6f);
             Assert.Equal("HoverIdle", driver.CurrentClipName);
-            body.GetComponent<InputBankTest>().jump.down = false;
+            input.jump.down = false;
             Host.Run(0.1f);
             Assert.Equal("Jump_Falling_C", driver.CurrentClipName);
             while (!motor.isGrounded) Host.Run(1f / 60f);

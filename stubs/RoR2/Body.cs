@@ -205,14 +205,14 @@ namespace RoR2
             Ground();
         }
 
-        /// <summary>Lands the body's feet on the ground plane y = 0.</summary>
+        /// <summary>Holds the body's feet on or above the ground plane y = 0; there it is grounded unless ungrounded.</summary>
         void Ground()
         {
             float foot = GetComponent<CharacterBody>().footPosition.y;
             isGrounded = foot <= 0f && velocity.y <= 0f && Motor._ungroundTimer <= 0f;
-            if (!isGrounded) return;
+            if (foot > 0f) return;
             transform.position += new Vector3(0f, -foot, 0f);
-            velocity.y = 0f;
+            velocity.y = Mathf.Max(velocity.y, 0f);
         }
     }
 
@@ -279,9 +279,15 @@ namespace RoR2
     {
         readonly Dictionary<string, int> _items = new Dictionary<string, int>();
 
+        /// <summary>Adds the items, then the body's character model redraws its item displays.</summary>
         public void GiveItem(string item, int count = 1)
         {
             _items[item] = GetItemCount(item) + count;
+            ModelLocator locator = GetComponent<ModelLocator>();
+            CharacterModel model = locator && locator.modelTransform ? locator.modelTransform.GetComponent<CharacterModel>() : null;
+            if (!model) return;
+            model.DisableAllItemDisplays();
+            model.UpdateItemDisplay(this);
         }
 
         public int GetItemCount(string item)

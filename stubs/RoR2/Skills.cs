@@ -1,4 +1,4 @@
-// Stand-in for the game's skills and entity states: a pressed skill puts its state on the named state machine; no stock or cooldown.
+// Stand-in for the game's skills and entity states: a pressed skill with stock puts its state on the named state machine; the main state walks and jumps.
 using System;
 using System.Collections.Generic;
 using EntityStates;
@@ -67,15 +67,36 @@ namespace RoR2
     {
         public SkillFamily _skillFamily;
 
+        int _stock;
+        float _rechargeTime;
+
         public SkillDef skillDef => _skillFamily && _skillFamily.variants.Length > 0 ? _skillFamily.variants[_skillFamily.defaultVariantIndex].skillDef : null;
 
-        /// <summary>Offers a new instance of the skill's state to the state machine it names, at the skill's interrupt priority.</summary>
+        /// <summary>With enough stock, offers a new instance of the skill's state to the state machine it names, at the skill's interrupt priority; a taken press uses stock.</summary>
         public bool ExecuteIfReady()
         {
             SkillDef def = skillDef;
             EntityStateMachine machine = def ? EntityStateMachine.FindByCustomName(gameObject, def.activationStateMachineName) : null;
-            if (!machine) return false;
-            return machine.SetInterruptState((EntityState)Activator.CreateInstance(def.activationState.stateType), def.interruptPriority);
+            if (!machine || _stock < def.requiredStock) return false;
+            if (!machine.SetInterruptState((EntityState)Activator.CreateInstance(def.activationState.stateType), def.interruptPriority)) return false;
+            _stock -= def.stockToConsume;
+            return true;
+        }
+
+        void Awake()
+        {
+            _stock = skillDef ? skillDef.baseMaxStock : 0;
+        }
+
+        /// <summary>Below full stock, each recharge interval gives back the recharge stock.</summary>
+        void FixedUpdate()
+        {
+            SkillDef def = skillDef;
+            if (!def || _stock >= def.baseMaxStock) return;
+            _rechargeTime += Time.fixedDeltaTime;
+            if (_rechargeTime < def.baseRechargeInterval) return;
+            _rechargeTime = 0f;
+            _stock = Mathf.Min(_stock + def.rechargeStock, def.baseMaxStock);
         }
     }
 
@@ -250,6 +271,31 @@ namespace EntityStates
 
     public class GenericCharacterMain : BaseState
     {
+        bool _jumpWasDown;
+
+        public override void OnEnter()
+        {
+            base.OnEnter();
+            _jumpWasDown = inputBank && inputBank.jump.down;
+        }
+
+        /// <summary>Turns the facing to the aim; on the ground walks by the move input and jumps when jump goes down.</summary>
+        public override void FixedUpdate()
+        {
+            base.FixedUpdate();
+            if (!inputBank || !characterMotor) return;
+            bool jumpPressed = inputBank.jump.down && !_jumpWasDown;
+            _jumpWasDown = inputBank.jump.down;
+            CharacterDirection direction = GetComponent<CharacterDirection>();
+            Vector3 aim = new Vector3(inputBank.aimDirection.x, 0f, inputBank.aimDirection.z);
+            if (direction && aim.sqrMagnitude > 1e-6f) direction.forward = aim.normalized;
+            if (!characterMotor.isGrounded) return;
+            Vector3 walk = inputBank.moveVector * characterBody.moveSpeed;
+            characterMotor.velocity = new Vector3(walk.x, characterMotor.velocity.y, walk.z);
+            if (!jumpPressed) return;
+            characterMotor.velocity.y = characterBody.baseJumpPower;
+            characterMotor.Motor.ForceUnground();
+        }
     }
 
     public class Idle : EntityState
