@@ -169,7 +169,7 @@ namespace UltronSurvivor
 
             Transform aimTransform = new GameObject("AimOrigin").transform;
             aimTransform.SetParent(bodyPrefab.transform, false);
-            aimTransform.localPosition = new Vector3(0f, 1.55f, 0f);
+            aimTransform.localPosition = aimOrigin;
             // The inherited reference pointed at Commando's aim origin, which was destroyed with
             // the other children.
             body.aimOriginTransform = aimTransform;

@@ -39,6 +39,8 @@ namespace UltronSurvivor.Tests
             Assert.Same(UltronSkills.SecondarySkillDef, skills.secondary.skillDef);
             Assert.Same(UltronSkills.UtilitySkillDef, skills.utility.skillDef);
             Assert.Same(UltronSkills.SpecialSkillDef, skills.special.skillDef);
+            Transform commandoAim = LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterBodies/CommandoBody").transform.Find("AimOrigin");
+            Assert.Equal(commandoAim.localPosition, body.GetComponent<CharacterBody>().aimOriginTransform.localPosition);
             Assert.Equal(14, Host.Model(body).GetComponent<ModelSkinController>().skins.Length);
         }
 

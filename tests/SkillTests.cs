@@ -216,7 +216,8 @@ namespace UltronSurvivor.Tests
             Assert.Equal(20f + 120f, stats.armor);
             Host.Run(2f);
             Assert.True(controller.FlightTimer > 2f);
-            Assert.Equal(20f + 60f, stats.armor);
+            Assert.True(stats.HasBuff(UltronSkills.FlightBuff));
+            Assert.Equal(20f + 120f, stats.armor);
         }
     }
 }

@@ -58,12 +58,12 @@ namespace UltronSurvivor.States
             FlightTimer = Mathf.Max(FlightTimer, duration);
             ModelCtrl?.SetLoopOverride("102861_Flying_F_Loop", 1.15f, 0.1f);
             // The buff is managed only on the server. Removing the old stack before re-adding
-            // restarts its duration instead of stacking a second copy.
+            // restarts it for the whole flight time instead of stacking a second copy.
             if (Networking.NetworkServer.active && (bool)Body && (bool)UltronSkills.FlightBuff)
             {
                 if (Body.HasBuff(UltronSkills.FlightBuff))
                     Body.RemoveBuff(UltronSkills.FlightBuff);
-                Body.AddTimedBuff(UltronSkills.FlightBuff, duration);
+                Body.AddTimedBuff(UltronSkills.FlightBuff, FlightTimer);
             }
         }
 
