@@ -108,7 +108,7 @@ namespace UltronSurvivor.Model
                 Rig = null;
             }
 
-            float childScale = IsLobbyDisplay ? 1.25f : 1.5f;
+            float childScale = IsLobbyDisplay ? UltronRig.LobbyCharacterScale : UltronRig.GameplayCharacterScale;
             Rig = UltronRig.Build(transform, s, true, childScale);
 
             var pack = UltronAssets.PackFor(s.MeshId);
@@ -462,7 +462,6 @@ namespace UltronSurvivor.Model
             }
             Rig.DroneTransform.localPosition = pos + lag;
 
-            const float droneScale = 0.684f;
             if (IsLobbyDisplay)
             {
                 // Lobby: gentle sway, no aim raycast.
@@ -514,12 +513,12 @@ namespace UltronSurvivor.Model
             {
                 _dronePulseTimer -= dt;
                 // While the timer runs, scale swings 0.14 either side of 0.684.
-                float pulse = droneScale + 0.14f * Mathf.Sin(_dronePulseTimer * 18f);
+                float pulse = UltronRig.BaseDroneWorldScale + 0.14f * Mathf.Sin(_dronePulseTimer * 18f);
                 Rig.DroneTransform.localScale = Vector3.one * pulse;
             }
             else
             {
-                Rig.DroneTransform.localScale = Vector3.one * droneScale;
+                Rig.DroneTransform.localScale = Vector3.one * UltronRig.BaseDroneWorldScale;
             }
         }
 

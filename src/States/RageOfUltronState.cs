@@ -84,7 +84,7 @@ namespace UltronSurvivor.States
             {
                 var drone = UltronRig.CreateDrone("UltronLegionFlanker_" + i);
                 if (!drone.Root) continue;
-                drone.Root.localScale = Vector3.one * 0.684f;
+                drone.Root.localScale = Vector3.one * UltronRig.BaseDroneWorldScale;
                 var light = drone.Root.gameObject.AddComponent<Light>();
                 light.type = LightType.Point;
                 light.color = new Color(1f, 0.22f, 0.1f);
