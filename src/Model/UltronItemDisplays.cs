@@ -62,10 +62,10 @@ namespace UltronSurvivor.Model
         {
             var modelLoc = commandoBody ? commandoBody.GetComponent<ModelLocator>() : null;
             var cmdModel = modelLoc ? modelLoc.modelTransform : null;
-            var cmdChild = cmdModel ? cmdModel.GetComponent<CharacterModel>() : null;
+            var cmdCharacterModel = cmdModel ? cmdModel.GetComponent<CharacterModel>() : null;
             var cmdLocator = cmdModel ? cmdModel.GetComponent<ChildLocator>() : null;
 
-            if (cmdChild == null || cmdLocator == null || cmdChild.itemDisplayRuleSet == null)
+            if (cmdCharacterModel == null || cmdLocator == null || cmdCharacterModel.itemDisplayRuleSet == null)
             {
                 UltronPlugin.Log.LogWarning("Commando item display rules not found; Ultron will not show items.");
                 return;
@@ -73,7 +73,7 @@ namespace UltronSurvivor.Model
 
             // The rule set is assigned even if no frames get recorded below; Attach also requires
             // at least one frame.
-            RuleSet = cmdChild.itemDisplayRuleSet;
+            RuleSet = cmdCharacterModel.itemDisplayRuleSet;
 
             // Rotations are stored relative to the model root so Attach can re-base them on
             // Ultron's root rotation.

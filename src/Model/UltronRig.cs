@@ -69,9 +69,9 @@ namespace UltronSurvivor.Model
                 for (int i = 0; i < pack.Submeshes.Count; i++)
                 {
                     // Cloth submeshes are open surfaces → build them two‑sided.
-                    bool silhouette = clothBones.Count > 0 && WeightedTo(pack.Submeshes[i], clothBones);
-                    singles[i] = BuildSingleSubmesh(pack.Submeshes[i], pack.Bindposes, silhouette);
-                    if (silhouette) UltronPlugin.Log.LogInfo(
+                    bool twoSided = clothBones.Count > 0 && WeightedTo(pack.Submeshes[i], clothBones);
+                    singles[i] = BuildSingleSubmesh(pack.Submeshes[i], pack.Bindposes, twoSided);
+                    if (twoSided) UltronPlugin.Log.LogInfo(
                         "[Ultron] Two-sided cloth submesh " + pack.Submeshes[i].Name + " (" + pack.Id + ")");
                 }
 
@@ -138,11 +138,11 @@ namespace UltronSurvivor.Model
         {
             UltronModelPack dm = UltronAssets.DroneModel;
             var rootGO = new GameObject(string.IsNullOrEmpty(name) ? "ImperativeDrone" : name);
-            var out_ = new UltronDroneVisual { Root = rootGO.transform };
+            var visual = new UltronDroneVisual { Root = rootGO.transform };
             // With no usable drone pack the visual holds only Root, and Renderer and Material stay
             // null.
             if (dm == null || dm.BoneNames == null || dm.BoneNames.Length == 0 || dm.Submeshes.Count == 0)
-                return out_;
+                return visual;
 
             int db = dm.BoneNames.Length;
             Transform[] bones = new Transform[db];
@@ -176,9 +176,9 @@ namespace UltronSurvivor.Model
             smr.receiveShadows = true;
             smr.updateWhenOffscreen = true;
             smr.localBounds = new Bounds(Vector3.zero, new Vector3(1.6f, 1.2f, 1.6f));
-            out_.Renderer = smr;
-            out_.Material = droneMat;
-            return out_;
+            visual.Renderer = smr;
+            visual.Material = droneMat;
+            return visual;
         }
 
         /// <summary>Point the drone along <paramref name="aimDirection"/>, slightly banked.

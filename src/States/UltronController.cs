@@ -39,13 +39,13 @@ namespace UltronSurvivor.States
 
                 // Uses the body's own camera params when it has an asset, and falls back to the
                 // basic preset otherwise.
-                var params2 = cameraParams.cameraParams ? cameraParams.cameraParams.data : RoR2.CharacterCameraParamsData.basic;
-                params2.pivotVerticalOffset = 1.85f;
-                params2.idealLocalCameraPos = new Vector3(1.85f, 0.35f, -7.2f);
+                var shoulderParams = cameraParams.cameraParams ? cameraParams.cameraParams.data : RoR2.CharacterCameraParamsData.basic;
+                shoulderParams.pivotVerticalOffset = 1.85f;
+                shoulderParams.idealLocalCameraPos = new Vector3(1.85f, 0.35f, -7.2f);
                 // Priority 0.5 with a blend time of 0, so the shoulder camera applies at once.
                 cameraParams.AddParamsOverride(new RoR2.CameraTargetParams.CameraParamsOverrideRequest
                 {
-                    cameraParamsData = params2,
+                    cameraParamsData = shoulderParams,
                     priority = 0.5f
                 }, 0f);
             }
