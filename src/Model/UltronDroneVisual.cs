@@ -1,12 +1,4 @@
-using System.IO.Compression;
-using R2API;
-using RoR2;
 using UnityEngine;
-using UnityEngine.AddressableAssets;
-using UnityEngine.Networking;
-using EntityStates;
-using UltronSurvivor.Audio;
-using UltronSurvivor.Data;
 
 namespace UltronSurvivor.Model
 {

@@ -113,7 +113,6 @@ namespace UltronSurvivor.States
                 target = hit.point;
 
             Vector3 basePos = characterBody ? characterBody.footPosition : transform.position + new Vector3(0f, -0.92f, 0f);
-            float age = base.age;
 
             for (int i = 0; i < _legionDrones.Count; i++)
             {
@@ -165,9 +164,8 @@ namespace UltronSurvivor.States
         {
             var aim = GetAimRay();
             Vector3 impact = aim.GetPoint(MaxRange);
-            var hitworld = Util.CharacterRaycast(gameObject, aim,
-                out var hitInfo, MaxRange, LayerIndex.world.mask | LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Ignore);
-            if (hitworld)
+            if (Util.CharacterRaycast(gameObject, aim,
+                out var hitInfo, MaxRange, LayerIndex.world.mask | LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Ignore))
                 impact = hitInfo.point;
 
             if (index == 0)

@@ -59,7 +59,7 @@ namespace UltronSurvivor.States
             ModelCtrl?.SetLoopOverride("102861_Flying_F_Loop", 1.15f, 0.1f);
             // The buff is managed only on the server. Removing the old stack before re-adding
             // restarts it for the whole flight time instead of stacking a second copy.
-            if (Networking.NetworkServer.active && (bool)Body && (bool)UltronSkills.FlightBuff)
+            if (Networking.NetworkServer.active && Body && UltronSkills.FlightBuff)
             {
                 if (Body.HasBuff(UltronSkills.FlightBuff))
                     Body.RemoveBuff(UltronSkills.FlightBuff);
