@@ -211,7 +211,7 @@ namespace UltronSurvivor.States
             {
                 // The heal radius, 13.5 m, is wider than the 9.5 m blast. Ten salvos heal up to
                 // 35% and add up to 40% max health as barrier.
-                float ownRadius2 = 13.5f * 13.5f;
+                float healRadius2 = 13.5f * 13.5f;
                 var team = GetTeam();
                 var members = TeamComponent.GetTeamMembers(team);
                 for (int i = 0; i < members.Count; i++)
@@ -220,7 +220,7 @@ namespace UltronSurvivor.States
                     if (!member || !member.body || !member.body.healthComponent)
                         continue;
                     // The user is always healed, wherever the impact lands.
-                    if ((member.body.corePosition - impact).sqrMagnitude <= ownRadius2
+                    if ((member.body.corePosition - impact).sqrMagnitude <= healRadius2
                         || member.body == characterBody)
                     {
                         member.body.healthComponent.HealFraction(0.035f, default);
