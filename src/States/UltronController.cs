@@ -3,7 +3,6 @@ using UltronSurvivor.Model;
 using UltronSurvivor.Audio;
 using RoR2;
 using Networking = UnityEngine.Networking;
-using UnityEngine.Networking;
 namespace UltronSurvivor.States
 {
     /// <summary>Per-body controller for Ultron: camera setup, periodic self-repair and timed free flight.</summary>

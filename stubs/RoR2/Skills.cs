@@ -1,6 +1,5 @@
 // Stand-in for the game's skills and entity states: a pressed skill with stock puts its state on the named state machine; the main state walks and jumps.
 using System;
-using System.Collections.Generic;
 using EntityStates;
 using RoR2;
 using RoR2.Skills;

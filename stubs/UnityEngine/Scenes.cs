@@ -1,5 +1,4 @@
 // Stand-in for the engine's scenes, networking flag and addressable content (none of the game's content is here).
-using UnityEngine.SceneManagement;
 
 namespace UnityEngine.SceneManagement
 {
